@@ -1,0 +1,3 @@
+namespace BrivaBex.Console;
+
+public record CreateSellCorrectionResult(uint ReceiptNumber, uint DocumentNumber);

@@ -1,0 +1,3 @@
+namespace BrivaBex.Console;
+
+public record CreateSellResult(uint ReceiptNumber, uint DocumentNumber);

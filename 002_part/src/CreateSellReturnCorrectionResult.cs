@@ -1,0 +1,3 @@
+namespace BrivaBex.Console;
+
+public record CreateSellReturnCorrectionResult(uint ReceiptNumber, uint DocumentNumber);

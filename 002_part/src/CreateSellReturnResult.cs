@@ -1,0 +1,3 @@
+namespace BrivaBex.Console;
+
+public record CreateSellReturnResult(uint ReceiptNumber, uint DocumentNumber);
