@@ -35,7 +35,7 @@ internal class Config
         var configFolder = Environment.OSVersion.Platform switch
         {
             PlatformID.Win32NT => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LORBERO", "KKT"),
-            PlatformID.Unix => "~/.lorbero/kkt",
+            PlatformID.Unix => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".lorbero", "kkt"),
             _ => throw new Exception("Unsupported OS")
         };
         Directory.CreateDirectory(configFolder);
