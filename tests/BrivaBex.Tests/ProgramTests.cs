@@ -79,9 +79,11 @@ public class ProgramTests
     public void Config_InvalidFileGivesNull()
     {
         var home = Environment.GetEnvironmentVariable("HOME");
-        Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory().FullName);
+        var temp = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("HOME", temp);
         try
         {
+            Assert.Equal(Path.Combine(temp, ".lorbero", "kkt", "config.json"), Config.GetConfigPath());
             Assert.Null(Config.GetConfig());
             foreach (var json in new[] { "{", """{"Token":"","Endpoint":"http://127.0.0.1/kkt"}""", """{"Token":"secret"}""" })
             {
