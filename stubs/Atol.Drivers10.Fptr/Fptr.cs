@@ -61,6 +61,8 @@ public class Fptr : IFptr
 	private static readonly string[] receiptTypes = ["SELL", "SELL RETURN", "SELL CORRECTION", "SELL RETURN CORRECTION", "BUY CORRECTION"];
 	private static readonly string[] taxes = ["no VAT", "VAT 0%", "VAT 10/110", "VAT 20/120"];
 	private static readonly string[] paymentTypes = ["cash", "bank", "prepaid", "credit"];
+	private static readonly (int, string) shiftClosed = (69, "Смена закрыта - операция невозможна"),
+		receiptOpen = (80, "Открыт чек - операция невозможна"), receiptClosed = (81, "Чек закрыт - операция невозможна");
 	private readonly Dictionary<int, object?> input = new(), output = new();
 	private int error;
 	private string errorText = "";
@@ -115,8 +117,8 @@ public class Fptr : IFptr
 			Print($"X REPORT shift {shiftNumber} {(shiftOpen ? "open" : "closed")}, receipts {receiptNumber}, cash {cash:0.00}");
 			return null;
 		}
-		if (!shiftOpen) return (69, "Смена закрыта - операция невозможна");
-		if (receiptType != null) return (80, "Открыт чек - операция невозможна");
+		if (!shiftOpen) return shiftClosed;
+		if (receiptType != null) return receiptOpen;
 		shiftOpen = false;
 		shiftDate = DateTime.Now;
 		Document($"CLOSE SHIFT {shiftNumber}, receipts {receiptNumber}, cash {cash:0.00}");
@@ -180,8 +182,8 @@ public class Fptr : IFptr
 
 	public int openReceipt() => Call(() =>
 	{
-		if (!shiftOpen) return (69, "Смена закрыта - операция невозможна");
-		if (receiptType != null) return (80, "Открыт чек - операция невозможна");
+		if (!shiftOpen) return shiftClosed;
+		if (receiptType != null) return receiptOpen;
 		receiptType = (int)In(Constants.LIBFPTR_PARAM_RECEIPT_TYPE);
 		receiptEmail = input.GetValueOrDefault(1008) as string;
 		items.Clear();
@@ -193,7 +195,7 @@ public class Fptr : IFptr
 
 	public int registration() => Call(() =>
 	{
-		if (receiptType == null) return (81, "Чек закрыт - операция невозможна");
+		if (receiptType == null) return receiptClosed;
 		double price = In(Constants.LIBFPTR_PARAM_PRICE), quantity = In(Constants.LIBFPTR_PARAM_QUANTITY), discount = In(65562);
 		double sum = Math.Round(price * quantity - discount, 2);
 		itemsSum += sum;
@@ -205,23 +207,23 @@ public class Fptr : IFptr
 
 	public int receiptTotal() => Call(() =>
 	{
-		if (receiptType == null) return (81, "Чек закрыт - операция невозможна");
+		if (receiptType == null) return receiptClosed;
 		total = In(Constants.LIBFPTR_PARAM_SUM);
 		return null;
 	});
 
 	public int payment() => Call(() =>
 	{
-		if (receiptType == null) return (81, "Чек закрыт - операция невозможна");
+		if (receiptType == null) return receiptClosed;
 		payments[(int)In(Constants.LIBFPTR_PARAM_PAYMENT_TYPE)] += In(Constants.LIBFPTR_PARAM_PAYMENT_SUM);
 		return null;
 	});
 
 	public int closeReceipt() => Call(() =>
 	{
-		if (receiptType is not int type) return (81, "Чек закрыт - операция невозможна");
-		double due = Math.Round(total ?? itemsSum, 2), change = Math.Round(payments.Sum() - due, 2);
-		if (change < 0) return (44, $"Сумма оплаты меньше итога чека: оплачено {payments.Sum():0.00}, итог {due:0.00}");
+		if (receiptType is not int type) return receiptClosed;
+		double due = Math.Round(total ?? itemsSum, 2), paidSum = payments.Sum(), change = Math.Round(paidSum - due, 2);
+		if (change < 0) return (44, $"Сумма оплаты меньше итога чека: оплачено {paidSum:0.00}, итог {due:0.00}");
 		int sign = type is Constants.LIBFPTR_RT_SELL or Constants.LIBFPTR_RT_SELL_CORRECTION ? 1 : -1;
 		var cashError = MoveCash(sign * (payments[Constants.LIBFPTR_PT_CASH] - change), null);
 		if (cashError != null) return cashError;
@@ -235,7 +237,7 @@ public class Fptr : IFptr
 
 	public int cancelReceipt() => Call(() =>
 	{
-		if (receiptType == null) return (81, "Чек закрыт - операция невозможна");
+		if (receiptType == null) return receiptClosed;
 		receiptType = null;
 		Print("RECEIPT CANCELLED");
 		return null;
