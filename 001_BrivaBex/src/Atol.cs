@@ -287,8 +287,8 @@ public class KKT : IKKT, IDisposable
 		int tax = data.TaxType switch
 		{
 			TaxType.Vat0 => Constants.LIBFPTR_TAX_VAT0,
-			TaxType.Vat10 => Constants.LIBFPTR_TAX_VAT110,
-			TaxType.Vat20 => Constants.LIBFPTR_TAX_VAT120,
+			TaxType.Vat10 => data.Prepaid ? Constants.LIBFPTR_TAX_VAT110 : Constants.LIBFPTR_TAX_VAT10,
+			TaxType.Vat20 => data.Prepaid ? Constants.LIBFPTR_TAX_VAT120 : Constants.LIBFPTR_TAX_VAT20,
 			_ => Constants.LIBFPTR_TAX_NO,
 		};
 		fptr.setParam(Constants.LIBFPTR_PARAM_TAX_TYPE, tax);

@@ -20,7 +20,8 @@ public static class Constants
 	public const int LIBFPTR_RT_X = 0, LIBFPTR_RT_CLOSE_SHIFT = 1;
 	public const int LIBFPTR_RT_SELL = 0, LIBFPTR_RT_SELL_RETURN = 1, LIBFPTR_RT_SELL_CORRECTION = 2,
 		LIBFPTR_RT_SELL_RETURN_CORRECTION = 3, LIBFPTR_RT_BUY_CORRECTION = 4;
-	public const int LIBFPTR_TAX_NO = 0, LIBFPTR_TAX_VAT0 = 1, LIBFPTR_TAX_VAT110 = 2, LIBFPTR_TAX_VAT120 = 3;
+	public const int LIBFPTR_TAX_NO = 0, LIBFPTR_TAX_VAT0 = 1, LIBFPTR_TAX_VAT110 = 2, LIBFPTR_TAX_VAT120 = 3,
+		LIBFPTR_TAX_VAT10 = 4, LIBFPTR_TAX_VAT20 = 5;
 	public const int LIBFPTR_PT_CASH = 0, LIBFPTR_PT_ELECTRONICALLY = 1, LIBFPTR_PT_PREPAID = 2, LIBFPTR_PT_CREDIT = 3;
 }
 
@@ -59,7 +60,7 @@ public interface IFptr
 public class Fptr : IFptr
 {
 	private static readonly string[] receiptTypes = ["SELL", "SELL RETURN", "SELL CORRECTION", "SELL RETURN CORRECTION", "BUY CORRECTION"];
-	private static readonly string[] taxes = ["no VAT", "VAT 0%", "VAT 10/110", "VAT 20/120"];
+	private static readonly string[] taxes = ["no VAT", "VAT 0%", "VAT 10/110", "VAT 20/120", "VAT 10%", "VAT 20%"];
 	private static readonly string[] paymentTypes = ["cash", "bank", "prepaid", "credit"];
 	private static readonly (int, string) shiftClosed = (69, "Смена закрыта - операция невозможна"),
 		receiptOpen = (80, "Открыт чек - операция невозможна"), receiptClosed = (81, "Чек закрыт - операция невозможна");

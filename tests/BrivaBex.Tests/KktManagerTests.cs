@@ -86,8 +86,12 @@ public class KktManagerTests
     public void CreateSell()
     {
         manager.OpenShift(user);
+        var (stdout, printed) = (System.Console.Out, new StringWriter());
+        System.Console.SetOut(printed);
         var sold = manager.CreateSell(user, Sell());
+        System.Console.SetOut(stdout);
         Assert.Null(sold.Error);
+        Assert.Contains("= 90.00 VAT 20%; Cheese 120.00 x 0.5 unit 11 = 60.00 VAT 10%;", printed.ToString());
         Assert.Equal((1u, 2u), (sold.Document!.ReceiptNumber, sold.Document.DocumentNumber));
         Assert.Equal(90, kkt.CashSum().Sum); // 45.5 * 2 - 1 + 120 * 0.5 = 150: cash 100 + bank 60, change 10
 
