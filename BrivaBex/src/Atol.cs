@@ -198,10 +198,10 @@ public class KKT : IKKT, IDisposable
 		fptr.setParam(Constants.LIBFPTR_PARAM_FN_DATA_TYPE, Constants.LIBFPTR_FNDT_LAST_DOCUMENT);
 		Error error1 = HandleResult(fptr.fnQueryData());
 		if (error1 != null) return (error1, null);
-		uint qDocumentType = fptr.getParamInt(65598);
-		string message = fptr.getParamString(65626);
+		uint documentNumber = fptr.getParamInt(65598);
+		string fiscalSign = fptr.getParamString(65626);
 		DateTime dateTime = fptr.getParamDateTime(Constants.LIBFPTR_PARAM_DATE_TIME);
-		return (null, new DocumentStatus(receiptStatus, qDocumentType, message, dateTime));
+		return (null, new DocumentStatus(receiptStatus, documentNumber, fiscalSign, dateTime));
 	}
 
 	public KktResult ShiftStatus()
@@ -238,17 +238,17 @@ public class KKT : IKKT, IDisposable
 
 			if (isReturn)
 			{
-				uint receipt2;
+				uint receiptType;
 
 				fptr.setParam(Constants.LIBFPTR_PARAM_FN_DATA_TYPE, Constants.LIBFPTR_FNDT_REG_INFO);
 				fptr.fnQueryData();
 
 				if (fptr.getParamInt(1209) == 120)
-					receipt2 = Constants.LIBFPTR_RT_SELL_RETURN_CORRECTION;
+					receiptType = Constants.LIBFPTR_RT_SELL_RETURN_CORRECTION;
 				else
-					receipt2 = Constants.LIBFPTR_RT_BUY_CORRECTION;
+					receiptType = Constants.LIBFPTR_RT_BUY_CORRECTION;
 
-				fptr.setParam(Constants.LIBFPTR_PARAM_RECEIPT_TYPE, receipt2);
+				fptr.setParam(Constants.LIBFPTR_PARAM_RECEIPT_TYPE, receiptType);
 			}
 			else
 			{
@@ -260,8 +260,8 @@ public class KKT : IKKT, IDisposable
 		}
 		else
 		{
-			int receipt = isReturn ? Constants.LIBFPTR_RT_SELL_RETURN : Constants.LIBFPTR_RT_SELL;
-			fptr.setParam(Constants.LIBFPTR_PARAM_RECEIPT_TYPE, receipt);
+			int receiptType = isReturn ? Constants.LIBFPTR_RT_SELL_RETURN : Constants.LIBFPTR_RT_SELL;
+			fptr.setParam(Constants.LIBFPTR_PARAM_RECEIPT_TYPE, receiptType);
 		}
 
 		if (electronically) fptr.setParam(Constants.LIBFPTR_PARAM_RECEIPT_ELECTRONICALLY, true);
