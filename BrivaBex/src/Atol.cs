@@ -1,5 +1,4 @@
 using Atol.Drivers10.Fptr;
-using BrivaBex;
 
 using System;
 using System.Collections.Generic;
@@ -53,7 +52,7 @@ public class KKT : IKKT, IDisposable
 	/// </summary>
 	public KktResult OpenShift()
 	{
-		KktResult? result = new();
+		KktResult result = new();
 		result.Error = HandleResult(fptr.openShift());
 		if (result.Error != null)
 			return result;
@@ -77,7 +76,7 @@ public class KKT : IKKT, IDisposable
 	/// </summary>
 	public KktResult CloseShift()
 	{
-		KktResult? result = new();
+		KktResult result = new();
 		fptr.setParam(Constants.LIBFPTR_PARAM_REPORT_TYPE, Constants.LIBFPTR_RT_CLOSE_SHIFT);
 		result.Error = HandleResult(fptr.report());
 		if (result.Error != null)
