@@ -26,8 +26,7 @@ internal class KktManager
         var res = CloseShift(operatorName);
         if (res.Error != null) return res;
 
-        res = kkt.OpenShift();
-        return res;
+        return kkt.OpenShift();
     }
 
     public KktResult CloseShift(string operatorName)
@@ -59,7 +58,7 @@ internal class KktManager
         if (sum <= 0) return new KktResult(new Error(0, "Sum should be positive"));
         var err = kkt.OperatorLogin(operatorName);
         if (err != null) return new KktResult(err);
-        err = kkt.CashIncome(sum).Item1;
+        err = kkt.CashIncome(sum).Error;
         if (err != null) return new KktResult(err);
         return new KktResult();
     }
@@ -69,7 +68,7 @@ internal class KktManager
         if (sum <= 0) return new KktResult(new Error(0, "Sum should be positive"));
         var err = kkt.OperatorLogin(operatorName);
         if (err != null) return new KktResult(err);
-        err = kkt.CashOutcome(sum).Item1;
+        err = kkt.CashOutcome(sum).Error;
         if (err != null) return new KktResult(err);
         return new KktResult();
     }

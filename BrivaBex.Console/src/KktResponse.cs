@@ -22,7 +22,7 @@ internal static class KktResponse
             MessageId = messageId,
             Data = data,
             Error = error,
-            Success = error == null!
+            Success = error == null
         };
     }
 }
